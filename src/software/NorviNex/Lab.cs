@@ -1,0 +1,6 @@
+namespace NorviNex;
+
+public static class Lab
+{
+    public const bool CompiledIn = false;
+}

@@ -1,0 +1,8 @@
+namespace NorviNex.Smart.Tune;
+
+public enum LoadPlan
+{
+    Off = 0,
+    FreeThenTarget = 1,
+    Target = 2,
+}
