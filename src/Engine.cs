@@ -27,6 +27,16 @@ namespace NorviNex
         public List<MixSource> Sources { get; set; } = new();
     }
 
+    // A derived sensor: its sources combined by Op ("max" | "min" | "avg" | "sum" | "weighted" | "delta").
+    public sealed class VirtualSensor
+    {
+        public string Id { get; set; } = ""; // "vs:…"
+        public string Op { get; set; } = "max";
+        public List<MixSource> Sources { get; set; } = new();
+        // Plain sensor ids, used when Sources is empty.
+        public List<string> Inputs { get; set; } = new();
+    }
+
     public sealed class CurvePoint
     {
         public double TempC { get; set; }
@@ -190,6 +200,11 @@ namespace NorviNex
         // Pull zone: which output channel drives the pull fans.
         public string PullChannelId { get; set; } = "";
         public string PullSpecId { get; set; } = "";
+    }
+
+    // A fan model the rig's slots refer to by SpecId.
+    public sealed class FanSpec
+    {
     }
 
     // A pump in a loop, ordered by position along the loop (`HeightRank` 0=bottom, higher=higher).

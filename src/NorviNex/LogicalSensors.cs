@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Breeze = NorviNex.VirtualSensors;
 
 namespace NorviNex;
 
@@ -130,7 +129,7 @@ public sealed class LogicalSet
             for(int i=0;i<e.Srcs.Length;i++)
                 if(!e.Srcs[i].Logical)
                 {
-                    string id=e.Srcs[i].S.SensorId; int w=ControlLoop.EffectiveStaleAfterMs(e.Srcs[i].S.StaleAfterMs,hz);
+                    string id=e.Srcs[i].S.SensorId; int w=e.Srcs[i].S.StaleAfterMs;
                     if(!map.TryGetValue((id,w),out int slot)) { slot=ids.Count; map[(id,w)]=slot; ids.Add(id); eff.Add(w);}
                     e.Srcs[i].Slot=slot;
                 }

@@ -96,7 +96,7 @@ public sealed class GuardLatch
         foreach (var (kind, t) in _temps)
         {
             input.Temps.TryGetValue(kind, out var temp);
-            StepTemp(kind, t, temp.Id, temp.Value, now);
+            StepTemp(kind, t, temp.Item1, temp.Item2, now);
         }
 
         // Held for 30 s after the last fault.
