@@ -159,6 +159,8 @@ internal sealed class PipeSession
                 {
                     var control = req["control"]?.GetValue<string>() ?? "";
                     _loop.ClearManual(control);
+                    if (!_loop.OwnedChannelIds.Contains(control))
+                        _hal.SetDefault(control);
                     await Respond(id, ok =>
                     {
                         ok["control"] = control;

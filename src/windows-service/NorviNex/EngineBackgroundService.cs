@@ -24,6 +24,9 @@ namespace NorviNex
         volatile PipeSession _session;
         int _shuttingDown; // 0/1, Interlocked — single-shot shutdown guard
         CancellationTokenSource _stopRequested;
+        readonly IHostApplicationLifetime _lifetime;
+
+        public EngineBackgroundService(IHostApplicationLifetime lifetime) => _lifetime = lifetime;
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
@@ -254,7 +257,7 @@ namespace NorviNex
         {
             try { OnFailsafe("shutdown", _loop.RevertAllToBios()); }
             catch (Exception ex) { Log.Warn("Shutdown revert failed: " + ex.Message); }
-            try { _stopRequested?.Cancel(); } catch { }
+            try { _stopRequested?.Cancel(); _lifetime.StopApplication(); } catch { }
         }
 
         void Shutdown(string reason)
@@ -263,6 +266,7 @@ namespace NorviNex
             Log.Info($"Shutdown ({reason}).");
             try { _loop?.RevertAllToBios(); }
             catch (Exception ex) { Log.Warn("Revert failed: " + ex.Message); }
+            try { _stopRequested?.Cancel(); } catch { } // end the accept loop before its token source is disposed
             DisposeAll();
         }
 

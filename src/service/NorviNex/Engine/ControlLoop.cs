@@ -128,7 +128,10 @@ public sealed class ControlLoop : IDisposable
             foreach (var id in _state.Keys.Where(k => owned.All(o => o != k)).ToList())
                 _state.Remove(id);
             foreach (var id in _manual.Keys.Where(k => owned.All(o => o != k)).ToList())
+            {
                 _manual.Remove(id);
+                _hal.SetDefault(id); // a dropped hold on a control the engine does not own goes back to BIOS
+            }
 
             _ownedChannelIds = owned;
             Log.Info($"ControlLoop: applied config — {owned.Count} owned channel(s), {_virtualSensors.Count} virtual sensor(s), dt={_dt:0.###}s.");
