@@ -173,8 +173,8 @@ public class JobTests
         using var engine = new EngineProcess();
         using (var client = new Client())
         {
-            var reply = client.Send("""{"cmd":"setWatchdog","staleMs":400,"revertOnDisconnect":true}""");
-            Assert.Equal(400, (int)reply["staleMs"]!);
+            var reply = client.Send("""{"cmd":"setWatchdog","staleMs":600,"revertOnDisconnect":true}""");
+            Assert.Equal(600, (int)reply["staleMs"]!);
             Assert.True((bool)reply["revertOnDisconnect"]!);
             client.Send($$"""{"cmd":"setManual","control":"{{C1}}","duty":80,"holdMs":0}""");
             client.WaitValue(C1, 80);
@@ -184,7 +184,7 @@ public class JobTests
 
         using var next = new Client();
         next.WaitValue(C1, 35);
-        next.Send("""{"cmd":"setWatchdog","staleMs":400,"revertOnDisconnect":false}""");
+        next.Send("""{"cmd":"setWatchdog","staleMs":600,"revertOnDisconnect":false}""");
         next.Send($$$"""{"cmd":"setControlConfig","config":{"engine":{"tickRateHz":1},"channels":[{{{Channel(C0, Cpu)}}}]}}""");
         var failsafe = next.Event("failsafe");
         Assert.Equal("stale", (string?)failsafe["reason"]);
