@@ -235,11 +235,9 @@ public class JobTests
     public void ServiceStopHandsBackEveryWrittenControl()
     {
         using var engine = new EngineProcess();
-        using (var client = new Client())
-        {
-            client.Send($$"""{"cmd":"setManual","control":"{{C0}}","duty":60,"holdMs":0}""");
-            client.WaitValue(C0, 60);
-        }
+        using var client = new Client(); // stays connected, as the GUI is, while the stop arrives
+        client.Send($$"""{"cmd":"setManual","control":"{{C0}}","duty":60,"holdMs":0}""");
+        client.WaitValue(C0, 60);
         System.Diagnostics.Process.Start("kill", $"-TERM {engine.Process.Id}")!.WaitForExit();
         Assert.True(engine.Process.WaitForExit(8000));
         Assert.Equal(0, engine.Process.ExitCode);

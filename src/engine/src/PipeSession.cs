@@ -51,8 +51,9 @@ internal sealed class PipeSession
             string? line;
             try
             {
-                line = await _reader.ReadLineAsync();
+                line = await _reader.ReadLineAsync(ct);
             }
+            catch (OperationCanceledException) { break; } // service stop
             catch (IOException)
             {
                 break; // client disconnected
