@@ -124,13 +124,17 @@ public class JobTests
     }
 
     [Fact]
-    public void CalibrateSweepsTheFanWithoutTheLoopInTheWay()
+    public async Task CalibrateSweepsTheFanWithoutTheLoopInTheWay()
     {
         using var engine = new EngineProcess();
         using var client = new Client();
         client.Send(Config(Channel(C0, Cpu)));
         client.WaitValue(C0, 64);
-        var result = client.Send($$"""{"cmd":"calibrate","control":"{{C0}}","steps":2,"dwellMs":100}""")["result"]!;
+        var sweep = Task.Run(() => client.Send($$"""{"cmd":"calibrate","control":"{{C0}}","steps":2,"dwellMs":100}"""));
+        Thread.Sleep(300);
+        Assert.True((bool)client.Send("""{"cmd":"ping"}""")["ok"]!);   // the session reads on during the sweep
+        Assert.False(sweep.IsCompleted);
+        var result = (await sweep)["result"]!;
         Assert.True((bool)result["drivesFan"]!);
         Assert.Equal(50, (int)result["startDuty"]!);
         Assert.Equal(0, (int)result["stopDuty"]!);

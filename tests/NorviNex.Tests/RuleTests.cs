@@ -50,6 +50,9 @@ public class RuleTests
         Assert.False(st.Running);
         Assert.Equal(new[] { 50.0, 50, 30, 25 },
             new[] { 30.0, 30, 30, 20 }.Select(pwm => Breeze.GateOutput(ch, pwm, st, dropout: false)));
+        ch.Output.StopPct = 30;
+        ch.Gust = new GustConfig { Enabled = true };
+        Assert.Equal(0, Tick(ch, new BreezeState(), 20));   // the curve's 20 % is under the stop edge, gust or not
     }
 
     [Fact]

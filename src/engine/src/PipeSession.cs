@@ -160,8 +160,6 @@ internal sealed class PipeSession
                 {
                     var control = req["control"]?.GetValue<string>() ?? "";
                     _loop.ClearManual(control);
-                    if (!_loop.OwnedChannelIds.Contains(control))
-                        _hal.SetDefault(control);
                     await Respond(id, ok =>
                     {
                         ok["control"] = control;
@@ -223,10 +221,13 @@ internal sealed class PipeSession
                     if (steps <= 0) steps = 10;
                     int dwellMs = (int)ReadDouble(req["dwellMs"]);
                     if (dwellMs <= 0) dwellMs = 1500;
-                    var result = await Task.Run(() => _hal.Calibrate(control, steps, dwellMs));
-                    await Respond(id, ok =>
+                    _ = Task.Run(async () => // the sweep takes seconds: the session reads on meanwhile
                     {
-                        ok["result"] = JsonSerializer.SerializeToNode(result, Json.Options);
+                        var result = _hal.Calibrate(control, steps, dwellMs);
+                        await Respond(id, ok =>
+                        {
+                            ok["result"] = JsonSerializer.SerializeToNode(result, Json.Options);
+                        });
                     });
                     break;
                 }

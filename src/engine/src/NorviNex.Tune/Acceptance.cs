@@ -327,7 +327,7 @@ public static class Acceptance
         res.Fit.CpuLoop.Nrmse["tctl"] = Rd(tNrm, 4);
         AddCheck(chk, "fitCoolant", cNrm <= 0.08 && cRms <= 1.5, cNrm, 0.08);
         AddCheck(chk, "fitTctl", tNrm <= 0.12, tNrm, 0.12);
-        var gLoS = th.Cw / Math.Max(1e-9, res.GHi);
+        var gLoS = th.Cw / Math.Max(1e-9, res.GLo);
         var bnd = th.Rdw >= 0.08 && th.Rdw <= 0.50 && th.Cw >= 500 && th.Cw <= 8000 && th.M >= 0.30 && th.M <= 0.90
             && double.IsFinite(res.GHi) && double.IsFinite(res.GLo) && res.GHi > 1.15 * res.GLo && gLoS >= 20 && gLoS <= 400;
         AddCheck(chk, "boundsCpu", bnd);

@@ -59,7 +59,8 @@ namespace NorviNex.Smart
                 return (SmartLevel.Lite, "powerLost");
             if (g.LimitCycleDemoted) return (SmartLevel.Lite, "limitCycle");
             if (g.ActiveLevel == "prudent" || g.ActiveLevel != "auto")
-                return (SmartLevel.Prudent, "user");
+                return (g.ActiveLevel switch { "lite" => SmartLevel.Lite, "curves" => SmartLevel.Curves, _ => SmartLevel.Prudent },
+                    "user");
             if (!g.ModelUsable)
                 return (SmartLevel.Prudent, "priors");
             if ((g.RelearnCpuLoop && g.ServesCpuLoop) || (g.RelearnGpu && g.ServesGpu))

@@ -302,12 +302,13 @@ public static class Breeze
 
     // ── gust overlay (H: inside the safe band) ───────────────────────────────
 
-    /// <summary>No change when the gust is off / amp 0. Otherwise: a smooth bounded wobble around the slewed y,
-    /// S-Curve-faded in above the stop edge and clamped to the band.</summary>
+    /// <summary>No change when the gust is off / amp 0, or below the stop edge (the gate stops the fan there).
+    /// Otherwise: a smooth bounded wobble around the slewed y, S-Curve-faded in above the stop edge and clamped to
+    /// the band.</summary>
     private static double ApplyGust(ChannelConfig ch, double yIn, BreezeState st, double dt)
     {
         var g = ch.Gust;
-        if (!g.Enabled || g.AmpPct <= 0.0) return yIn;
+        if (!g.Enabled || g.AmpPct <= 0.0 || yIn < ch.Output.StopPct) return yIn;
 
         double period = Math.Max(g.PeriodSec, Epsilon);
         double jitter = Clamp(g.Jitter, 0.0, 1.0);

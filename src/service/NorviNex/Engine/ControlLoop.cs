@@ -149,9 +149,12 @@ public sealed class ControlLoop : IDisposable
         }
     }
 
+    /// <summary>Ends a manual hold; a held control the engine does not own goes back to BIOS.</summary>
     public void ClearManual(string control)
     {
-        lock (_gate) _manual.Remove(control);
+        lock (_gate)
+            if (_manual.Remove(control) && !_ownedChannelIds.Contains(control))
+                _hal.SetDefault(control);
     }
 
     public void SetEmergency(bool on)
