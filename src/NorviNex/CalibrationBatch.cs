@@ -1,6 +1,6 @@
 namespace NorviNex;
 
-/// <summary>ANCHOR: CALIBRATION-BATCH v1 (plan §5.2) — the PURE half of the engine's multi-control
+/// <summary>The PURE half of the engine's multi-control
 /// calibration sweep. It holds the refusal gate and the shared sweep, which steps every target up and
 /// back down together and records one RPM curve per control.</summary>
 public static class CalibrationBatch

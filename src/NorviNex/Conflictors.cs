@@ -1,6 +1,6 @@
 namespace NorviNex;
 
-/// <summary>ANCHOR: CONFLICTOR-TABLE v1 (plan §5.5). The shipped vendor-conflictor facts.</summary>
+/// <summary>The shipped vendor-conflictor facts.</summary>
 public sealed record ConflictorEntry(
     string Name,
     string Class,                 // superio | vendorHub | rgbOnly
@@ -36,7 +36,7 @@ public static class Conflictors
     }
 
     /// <summary>FIGHT-DETECT suspects for one control: every running, relevant conflictor affiliated
-    /// with it (OwnedIdHint null = suspect whenever running, per plan §5.5), superio ahead of the
+    /// with it (OwnedIdHint null = suspect whenever running), superio ahead of the
     /// others, deduped, stable order. rgbOnly never suspects. Pure — orchestration hands in the
     /// running entries.</summary>
     public static List<string> SuspectsFor(string controlId, IEnumerable<ConflictorEntry> running)
@@ -49,7 +49,7 @@ public static class Conflictors
                   .Distinct(StringComparer.OrdinalIgnoreCase)
                   .ToList();
 
-    /// <summary>The shipped table (plan §5.5), scanner matching order = declaration order, first
+    /// <summary>The shipped table, scanner matching order = declaration order, first
     /// match wins. GCC/SIV are bare tokens needing a gigabyte path AND are case-sensitive («GCC»);
     /// the GPU tuners carry a /gpu- OwnedIdHint so they only attribute GPU controls.</summary>
     public static readonly IReadOnlyList<ConflictorEntry> Table = new[]

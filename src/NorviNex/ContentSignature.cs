@@ -1,6 +1,6 @@
 namespace NorviNex;
 
-/// <summary>ANCHOR: CONTENT-SIGNATURE v1 (plan §8) — the FNV-1a-64 fold of a node's values, in the
+/// <summary>The FNV-1a-64 fold of a node's values, in the
 /// order they are fed. A fold that changes means the node's content changed.</summary>
 public struct ContentSignature
 {

@@ -1,9 +1,9 @@
 namespace NorviNex;
 
-/// <summary>ANCHOR: FEEDFORWARD v1 (plan §5.1) — predictive fan boost: the PURE, deterministic maths.</summary>
+/// <summary>Predictive fan boost: the PURE, deterministic maths.</summary>
 public static class FeedForward
 {
-    // Filter / baseline constants (plan §5.1).
+    // Filter / baseline constants.
     public const double FastTauS = 4.0;
     public const double SlopeWindowS = 4.0;
     public const double BaseTauUpS = 60.0;

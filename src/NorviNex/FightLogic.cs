@@ -1,6 +1,6 @@
 namespace NorviNex;
 
-/// <summary>ANCHOR: FIGHT-DETECT v1 (plan §5.5). The per-control sample window; the orchestration ticks it.</summary>
+/// <summary>The per-control sample window; the orchestration ticks it.</summary>
 public sealed class FightWindow
 {
     private readonly bool[] _ring = new bool[FightLogic.WindowSize];
@@ -43,7 +43,7 @@ public sealed class FightWindow
     }
 }
 
-/// <summary>ANCHOR: FIGHT-DETECT v1 (plan §5.5). The PURE hysteresis window maths — window 20 samples,
+/// <summary>The PURE hysteresis window maths — window 20 samples,
 /// fight = ≥12 of 20 out-of-tolerance AND ≥3 consecutive, clear after 5 s continuous agreement. No
 /// clocks, no I/O; a unit test drives it with synthetic sample streams.</summary>
 public static class FightLogic

@@ -1,6 +1,6 @@
 namespace NorviNex;
 
-/// <summary>ANCHOR: SENSOR-FRESHNESS v1 — the §8 no-stale-input chain. Per-node refresh stamps and
+/// <summary>The no-stale-input chain. Per-node refresh stamps and
 /// content signatures in, per-value verdicts out: a node that refreshes on time but keeps serving the
 /// same content for longer than <see cref="NodeFrozenMs"/> is judged frozen, and its values are Stale.
 /// Pure bookkeeping — all calls carry the caller's epoch ms so the logic is deterministic under test.</summary>
@@ -40,7 +40,7 @@ public sealed class FreshnessTracker
         foreach (var id in okNodeIds) MarkUpdate(id, true, passEndMs);
     }
 
-    /// <summary>ANCHOR: CONTENT-SIGNATURE v1 — record a node's content signature. The change clock
+    /// <summary>Record a node's content signature. The change clock
     /// restarts whenever the signature differs; <paramref name="judgeable"/> says whether stillness
     /// may be judged as a freeze.</summary>
     public void ObserveContent(string hwId, ulong signature, bool judgeable, long nowMs)

@@ -2,7 +2,7 @@ using LibreHardwareMonitor.Hardware;
 
 namespace NorviNex;
 
-/// <summary>ANCHOR: HWUPDATE-SCOPE v1 — per-node Update() failure isolation. Each hardware node is
+/// <summary>Per-node Update() failure isolation. Each hardware node is
 /// updated inside its own try, so one throwing node does not stop its siblings or children; the
 /// failure is reported and the pass goes on. An optional cadence gate decides per node whether it is
 /// due this pass.</summary>

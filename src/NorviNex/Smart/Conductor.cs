@@ -35,10 +35,10 @@ public sealed partial class Conductor : IDisposable
     private readonly Recorder _rec;
     private readonly Func<SentinelReportDto?> _sentinel;
     private readonly ConductorOptions _opt;
-    private readonly object _gate = new();       // worker state lock (§3.3)
+    private readonly object _gate = new();       // worker state lock
     private readonly object _life = new();       // Start/Stop
 
-    // config handoff (§3.3): parked is taken under the lock (Interlocked.Exchange)
+    // config handoff: parked is taken under the lock (Interlocked.Exchange)
     private Parked? _parked;
     private Parked? _retry;                       // a park held back by a failed build, retried next step
     private volatile Parked? _latest;             // last config handed to SetConfig
@@ -56,10 +56,10 @@ public sealed partial class Conductor : IDisposable
     private long _rowCount;
     private double _gActual;
 
-    // sensor-validity floor epochs (§2.3)
+    // sensor-validity floor epochs
     private long? _cpuOkMs, _gpuOkMs, _firstRowMs;
 
-    // filter / estimator state (§2.3)
+    // filter / estimator state
     private readonly AsymEma _cpuEma = new(40, 80), _gpuEma = new(20, 60);
     private readonly PlateauTracker _cpuPlateau = new(60), _gpuPlateau = new(80);
     private readonly LimitClassifier _cpuCls = new(), _gpuCls = new();
@@ -82,7 +82,7 @@ public sealed partial class Conductor : IDisposable
     private Dictionary<string, int>? _accepted;
     private Dictionary<string, string> _acceptedReasons = new(StringComparer.Ordinal);
 
-    // plan cache + residuals (§2.5) + statistics
+    // plan cache + residuals + statistics
     private string[]? _acceptedStates;
     private PlanOutcome? _plan;
     private readonly Dictionary<string, long> _lastDecrease = new(StringComparer.Ordinal);
@@ -194,7 +194,7 @@ public sealed partial class Conductor : IDisposable
     public long PlanSeq => Interlocked.Read(ref _planSeq);
 
     /// <summary>
-    /// Public config provider (§3.4): park the candidate; the task adopts it at its next
+    /// Public config provider: park the candidate; the task adopts it at its next
     /// checkpoint. Takes NO lock, validates nothing new, applies no fan writes.
     /// </summary>
     public void SetConfig(TordeMexConfig cfg, IReadOnlyList<string> owned) => SetConfig(cfg, owned, 0);
@@ -351,7 +351,7 @@ public sealed partial class Conductor : IDisposable
     private void StepBody(long nowMs, List<SmartEvent> events, List<(SmartModel model, string modelId)> emissions)
     {
         long epochMs = EpochAt(nowMs);
-        var parked = Interlocked.Exchange(ref _parked, null) ?? _retry;   // park at the checkpoint (§3.3)
+        var parked = Interlocked.Exchange(ref _parked, null) ?? _retry;   // park at the checkpoint
         if (parked != null)
         {
             _retry = parked;

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace NorviNex.Smart;
 
-/// <summary>§3.6 greedy-exchange-refine.</summary>
+/// <summary>Greedy-exchange-refine.</summary>
 public static class Planner
 {
     public const int StepPct = 5;
@@ -74,7 +74,7 @@ public static class Planner
         return 0.5 * d * d;
     }
 
-    // §3.6.1 the move test compares J when the component terms differ, and J+P when they tie.
+    // The move test compares J when the component terms differ, and J+P when they tie.
     private static double Eff(in Ev a, in Ev b) => !(System.Math.Abs(a.T - b.T) <= 1e-12) ? a.J : a.J + a.P;
 
     public static bool Better(double jA, double tA, double pA, double jB, double tB, double pB) =>
@@ -229,7 +229,7 @@ public static class Planner
                 if (gain > bestGain + 1e-12) { bestG = g; bestGain = gain; bestU = v; bestAsc = cand; }
             }
             if (bestG < 0 || bestU == null) break;
-            // The binder is whichever component the move reduced most (§3.6.2). The second largest improvement is the
+            // The binder is whichever component the move reduced most. The second largest improvement is the
             // margin: how close the decision was.
             var preT = new double[6]; var postT = new double[6];
             Terms(c, cur.E, preT); Terms(c, bestAsc.E, postT);
@@ -245,7 +245,7 @@ public static class Planner
 
         if (!c.Overrun)
         {
-            // §3.6.5 descend each group, loudest first, for as long as the cost does not get worse.
+            // Descend each group, loudest first, for as long as the cost does not get worse.
             foreach (int g in D.OrderByDescending(g => t.Np[g][u[g]]).ThenBy(g => g).ToList())
             {
                 if (c.Overrun) break;
@@ -259,10 +259,10 @@ public static class Planner
             }
         }
 
-        // §3.6.3 refinement 1 pass
+        // Refinement 1 pass
         RefineAll();
 
-        // §3.6.4 exchange: single groups jumping to their cap or floor, and pair trades that raise one group and trim another.
+        // Exchange: single groups jumping to their cap or floor, and pair trades that raise one group and trim another.
         if (!c.Overrun && D.Count >= 1)
         {
             int exStep = ExchangeSteps[0], stepIdx = 0, moves = 0;
@@ -312,7 +312,7 @@ public static class Planner
                 }
                 if (bestExU != null)
                 {
-                    // §3.6.6 a move that raises a group REWRITES reason and reasonMargin for that group: it does not add a
+                    // A move that raises a group REWRITES reason and reasonMargin for that group: it does not add a
                     // second attribution and does not append to the old.
                     if (bestExG >= 0)
                     {
@@ -336,14 +336,14 @@ public static class Planner
                     exStep = ExchangeSteps[++stepIdx];
                 }
             }
-            // §3.6.3 the exchange ran after the refinement pass, so a changed plan is refined again.
+            // The exchange ran after the refinement pass, so a changed plan is refined again.
             if (anyExchanged) RefineAll();
         }
 
         for (int k = 0; k < G; k++) if (!asc[k]) reason[k] = "quiet";
 
         var outcome = Outputs(c, u, reason);
-        // §F4: the margin of each attributed decision.
+        // The margin of each attributed decision.
         outcome.ReasonMargins = Ra;
         return outcome;
 
@@ -439,7 +439,7 @@ public static class Planner
         double worst = double.NegativeInfinity;
         for (int k = 0; k < 6; k++)
         {
-            // §3.8.4 inactive components play no part in deciding which component binds.
+            // Inactive components play no part in deciding which component binds.
             if (!c.Active[k]) continue;
             double v = Pred(e, k) - c.C[k];
             if (v > worst) { worst = v; binder = k; }

@@ -103,7 +103,7 @@ public static class PlantModel
     };
 
     // Loop heat balance: all CPU package power, plus the CPU VRM dissipation
-    // (§4.1), plus the pump power.
+    // and the pump power.
     public static double LoopPowerW(SmartPriors p, double pCpuW) => (1 + p.PsiVrm) * pCpuW + p.PPumpW;
     /// <summary>
     /// plant-model.md §4.3: LoopPowerW with the coupled pump power (from the

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace NorviNex.Smart.Tune;
 
 /// <summary>
-/// §6.8 — the abort ladder's input for one tick.
+/// The abort ladder's input for one tick.
 ///
 /// A4 is the guard. A3 stops the test on hard thermal, pump, fan, sensor,
 /// lease, power or process faults. A2 ends it on invalid measurement. A1

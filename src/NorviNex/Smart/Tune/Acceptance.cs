@@ -97,7 +97,7 @@ public static class Acceptance
         return s;
     }
 
-    /// <summary>§6.8 on the phase-specific model FIT: staged fit with fallback → R → B, assemble.</summary>
+    /// <summary>On the phase-specific model FIT: staged fit with fallback → R → B, assemble.</summary>
     public static AnalysisResult Stages(AnalysisInput inp, Stopwatch clock)
     {
         var d = inp.Data;
@@ -143,7 +143,7 @@ public static class Acceptance
     }
 
     /// <summary>A steady value from a phase's record: a least-squares level over an exponential
-    /// basis with the given time constant (§1.7). Fewer than ten usable blocks, or no positive
+    /// basis with the given time constant. Fewer than ten usable blocks, or no positive
     /// time constant, give no value.</summary>
     public static double? SteadyOf(double[] x, int a, int b, double tauS)
     {
@@ -513,7 +513,7 @@ public static class Acceptance
         return P(value, lo, hi, fittedStatus, digits);
     }
 
-    /// <summary>§1.9A: mean settled CPU power and the mean Tctl − coolant − R·P residual over P2,
+    /// <summary>Mean settled CPU power and the mean Tctl − coolant − R·P residual over P2,
     /// with its block standard error.</summary>
     public static (double PCpu, double DeltaK, double SeK)? WitnessBand(FitData d, double rdw)
     {

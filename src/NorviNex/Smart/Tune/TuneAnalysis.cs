@@ -4,7 +4,7 @@ using System.Collections.Immutable;
 namespace NorviNex.Smart.Tune;
 
 /// <summary>
-/// §3.16-§3.19 -- the inputs of the analysis pass, run once when the
+/// The inputs of the analysis pass, run once when the
 /// tuning stages end.
 /// </summary>
 public sealed class AnalysisInput
@@ -65,7 +65,7 @@ public sealed class AnalysisResult
     public double TauLoS = double.NaN;
     public double BudgetK = double.NaN;
     public double ClaimHalf = double.NaN;
-    /// <summary>§3.19 climate floor.</summary>
+    /// <summary>Climate floor.</summary>
     public (double Dequiet, double Ahigh, double Bfan)? WitnessBand;
     /// <summary>TUNE §8.1 optional audit result.</summary>
     public TuneRdwLinearityDto? RdwLinearity;
