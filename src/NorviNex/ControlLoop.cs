@@ -268,8 +268,8 @@ public sealed class ControlLoop : IDisposable
                 FeedForwardSignal = ResolveFeedForwardSignal(ch, cfg),
                 NoiseBudgetCeilingPct = null,
                 NoiseBudgetHoldExceeded = false,
-                AlphaAttack = hasAlpha ? (double?)alpha.Attack : null,
-                AlphaRelease = hasAlpha ? (double?)alpha.Release : null,
+                AlphaAttack = hasAlpha ? alpha.Attack : null,
+                AlphaRelease = hasAlpha ? alpha.Release : null,
             };
 
             double duty = Breeze.Tick(input, st);

@@ -163,7 +163,7 @@ namespace NorviNex
 
             hardenedAcl = false;
             return new NamedPipeServerStream(
-                "tordemex-engine", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                Program.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         }
 
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
@@ -175,7 +175,7 @@ namespace NorviNex
         {
             var security = BuildPipeSecurity();
             return NamedPipeServerStreamAcl.Create(
-                "tordemex-engine",
+                Program.PipeName,
                 direction,
                 maxInstances,
                 mode,

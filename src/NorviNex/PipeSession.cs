@@ -82,7 +82,7 @@ internal sealed class PipeSession
         {
             switch (cmd)
             {
-                case "enumerate": // FF-IPC-001
+                case "enumerate":
                 {
                     var hw = _hal.Enumerate();
                     var health = _hal.Health();
@@ -94,7 +94,7 @@ internal sealed class PipeSession
                     break;
                 }
 
-                case "subscribe": // FF-IPC-002
+                case "subscribe":
                 {
                     _telemetryIntervalMs = Math.Max(100, (req["intervalMs"] as JsonValue)?.GetValue<int>() ?? 1000);
                     _telemetrySensors = ReadStringArray(req["sensors"]);
@@ -114,7 +114,7 @@ internal sealed class PipeSession
                     break;
                 }
 
-                case "setControlConfig": // FF-IPC-004
+                case "setControlConfig":
                 {
                     var configJson = req["config"];
                     var cfg = configJson != null
@@ -168,18 +168,18 @@ internal sealed class PipeSession
                     break;
                 }
 
-                case "identify": // FF-FN-006
+                case "identify":
                 {
                     var control = req["control"]?.GetValue<string>() ?? "";
                     int holdMs = (int)ReadDouble(req["holdMs"]);
                     if (holdMs <= 0) holdMs = 20000;
                     var allIds = _hal.ControllableIds();
                     bool found = false;
-                    foreach (var id2 in allIds)
+                    foreach (var controlId in allIds)
                     {
-                        bool isTarget = string.Equals(id2, control, StringComparison.Ordinal);
+                        bool isTarget = string.Equals(controlId, control, StringComparison.Ordinal);
                         if (isTarget) found = true;
-                        _loop.SetManual(id2, isTarget ? 100.0 : 0.0, holdMs);
+                        _loop.SetManual(controlId, isTarget ? 100.0 : 0.0, holdMs);
                     }
                     if (!found && !string.IsNullOrEmpty(control))
                     {
@@ -196,15 +196,15 @@ internal sealed class PipeSession
                     break;
                 }
 
-                case "identifyStop": // FF-FN-006
+                case "identifyStop":
                 {
                     var control = req["control"]?.GetValue<string>() ?? "";
                     var ownedSet = new HashSet<string>(_loop.OwnedChannelIds, StringComparer.Ordinal);
-                    foreach (var id2 in _hal.ControllableIds())
+                    foreach (var controlId in _hal.ControllableIds())
                     {
-                        _loop.ClearManual(id2);
-                        if (!ownedSet.Contains(id2))
-                            _hal.SetDefault(id2);
+                        _loop.ClearManual(controlId);
+                        if (!ownedSet.Contains(controlId))
+                            _hal.SetDefault(controlId);
                     }
                     await Respond(id, ok =>
                     {
@@ -232,7 +232,7 @@ internal sealed class PipeSession
                     break;
                 }
 
-                case "emergency": // FF-FN-007
+                case "emergency":
                 {
                     bool on = (req["on"] as JsonValue)?.GetValue<bool>() ?? false;
                     _loop.SetEmergency(on);
@@ -266,7 +266,7 @@ internal sealed class PipeSession
                     break;
                 }
 
-                case "shutdown": // FF-PRV-004 (backstop)
+                case "shutdown":
                 {
                     await Respond(id, ok => ok["shuttingDown"] = true);
                     _requestShutdown();
