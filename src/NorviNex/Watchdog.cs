@@ -5,7 +5,7 @@ namespace NorviNex;
 /// (<see cref="ControlLoop.LoopAgeMs"/> &gt;= staleMs) — i.e. the GUI froze/
 /// crashed — OR (opt-in) the client disconnects, the watchdog reverts every
 /// controllable channel to BIOS/hardware-default. Manual, stateless, no safety
-/// automation for the user (DESIGN Principle 6/7): the control lives with the
+/// automation for the user: the control lives with the
 /// user; this only undoes the engine's own writes on loss of the control loop.
 /// </summary>
 public sealed class Watchdog : IDisposable
