@@ -358,7 +358,7 @@ public sealed class BootWriter
             {
                 BootStore.Delete(_dir, _acl);
                 _deletePending = false; _lastHash = ""; WrittenAtMs = null;
-                if (State is "armed" or "error") State = Enabled ? State : "off";
+                if (State == "armed" || State == "error" && !Enabled) State = "off";
                 return;
             }
             var text = BootStore.WithModel(_baseText, modelInForce());

@@ -161,8 +161,8 @@ public static class Breeze
         // ── coarse-step quantization ──
         if (ch.Output.Steps > 0) gust = Quantize(gust, ch.Output.Steps, ch.Output.MaxPct);
 
-        // ── I: stop/spin-up gating + band clamp on the FINAL (gusted, quantized) value ──
-        double gY = GateOutput(ch, gust, st, dropout: false);
+        // ── I: stop/spin-up gating + band clamp on the FINAL (gusted, quantized) value; under a ceiling, once after the cap ──
+        double gY = input.NoiseBudgetCeilingPct is not null && !input.NoiseBudgetHoldExceeded ? gust : GateOutput(ch, gust, st, dropout: false);
 
         // ── NoiseBudget: cap at the ceiling (hold gestures exempted) ──
         if (input.NoiseBudgetCeilingPct is {} ceiling)
@@ -344,7 +344,7 @@ public static class Breeze
 
     // ── stop / spin-up / band gating + quantize ──────────────────────────────
 
-    /// <summary>I. Applied at the end of every tick (after gust and Quantize, and again after the NoiseBudget cap)
+    /// <summary>I. Applied at the end of every tick (after gust, Quantize and the NoiseBudget cap)
     /// so none of them can re-enter the sub-stop dead zone. Below StopPct the fan STOPS (0) and resets the spin-up
     /// timer; the first run above it gets a SpinupTicks boost; the result is floored at MinStartPct and clamped to
     /// MaxPct. The emergency override is exempt. Dropout gates too.</summary>

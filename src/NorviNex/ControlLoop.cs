@@ -294,6 +294,10 @@ public sealed class ControlLoop : IDisposable
                 }
             }
         }
+        else
+            lock (_gate)
+                foreach (var control in _manual.Keys.Where(k => !ownedSet.Contains(k)))
+                    _hal.SetSoftware(control, 100.0);
     }
 
     private List<SensorReading> ResolveSources(ChannelConfig ch, IReadOnlyDictionary<string, VirtualSensor> vsmap)

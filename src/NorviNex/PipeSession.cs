@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Encodings.Web;
@@ -384,7 +385,7 @@ internal sealed class PipeSession
         {
             if (v.TryGetValue<double>(out var d)) return d;
             if (v.TryGetValue<long>(out var l)) return l;
-            if (v.TryGetValue<string>(out var s) && double.TryParse(s, out var p)) return p;
+            if (v.TryGetValue<string>(out var s) && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var p)) return p;
         }
         return 0;
     }

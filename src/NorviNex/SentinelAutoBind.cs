@@ -297,6 +297,6 @@ public static class SentinelBinder
         fans.Sort((a, b) => TrailingIndex(a).CompareTo(TrailingIndex(b)));
         int at = controls.IndexOf(controlId);
         if (at >= 0 && controls.Count == fans.Count) return fans[at];
-        return fans.Count == 1 ? fans[0] : null;
+        return fans.Count == 1 && controls.Count <= 1 ? fans[0] : null;
     }
 }

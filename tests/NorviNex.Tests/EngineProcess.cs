@@ -16,7 +16,7 @@ internal sealed class EngineProcess : IDisposable
     public readonly Process Process;
     private readonly StringBuilder _log = new();
 
-    public EngineProcess(Func<string, string>? edit = null)
+    public EngineProcess(Func<string, string>? edit = null, string? culture = null)
     {
         var text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "machine.json"));
         File.WriteAllText(MachineFile, edit?.Invoke(text) ?? text);
@@ -26,6 +26,7 @@ internal sealed class EngineProcess : IDisposable
             RedirectStandardOutput = true,
         };
         psi.Environment["LHM_STUB_MACHINE"] = MachineFile;
+        if (culture != null) psi.Environment["LC_ALL"] = culture;
         Process = Process.Start(psi)!;
         Process.ErrorDataReceived += (_, e) => { lock (_log) _log.AppendLine(e.Data); };
         Process.OutputDataReceived += (_, _) => { };

@@ -97,10 +97,10 @@ public class JobTests
     [Fact]
     public void ManualHoldEndsOrIsClearedBackToBios()
     {
-        using var engine = new EngineProcess();
+        using var engine = new EngineProcess(culture: "de_DE.UTF-8");   // a comma-decimal culture
         using var client = new Client();
-        client.Send($$"""{"cmd":"setManual","control":"{{C1}}","duty":70,"holdMs":1000}""");
-        client.WaitValue(C1, 70);
+        client.Send($$"""{"cmd":"setManual","control":"{{C1}}","duty":"70.5","holdMs":1000}""");
+        client.WaitValue(C1, 70.5);
         client.WaitValue(C1, 35);
         client.Send($$"""{"cmd":"setManual","control":"{{C1}}","duty":80,"holdMs":0}""");
         client.WaitValue(C1, 80);
@@ -153,10 +153,14 @@ public class JobTests
         using var client = new Client();
         client.Send(Config(Channel(C0, Cpu)));
         client.WaitValue(C0, 64);
+        client.Send($$"""{"cmd":"setManual","control":"{{C1}}","duty":20,"holdMs":0}""");
+        client.WaitValue(C1, 20);
         client.Send("""{"cmd":"emergency","on":true}""");
         client.WaitValue(C0, 100);
+        client.WaitValue(C1, 100);   // over a manual hold too
         client.Send("""{"cmd":"emergency","on":false}""");
         client.WaitValue(C0, 64);
+        client.WaitValue(C1, 20);
     }
 
     [Fact]

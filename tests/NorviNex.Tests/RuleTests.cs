@@ -50,6 +50,9 @@ public class RuleTests
         Assert.False(st.Running);
         Assert.Equal(new[] { 50.0, 50, 30, 25 },
             new[] { 30.0, 30, 30, 20 }.Select(pwm => Breeze.GateOutput(ch, pwm, st, dropout: false)));
+        var capped = new BreezeInput { Channel = ch, Sources = new[] { new SensorReading(30, true) }, Dt = 0.25, NoiseBudgetCeilingPct = 90 };
+        var spin = new BreezeState();
+        Assert.Equal(new[] { 50.0, 50, 25 }, Enumerable.Range(0, 3).Select(_ => Breeze.Tick(capped, spin)));   // a ceiling gates once a tick
         ch.Output.StopPct = 30;
         ch.Gust = new GustConfig { Enabled = true };
         Assert.Equal(0, Tick(ch, new BreezeState(), 20));   // the curve's 20 % is under the stop edge, gust or not

@@ -75,7 +75,7 @@ public static class QuietHours
         var local = epochMs + offsetMs;
         var candidate = FloorDiv(local, DayMs) * DayMs + (from * MinuteMs);
         if (candidate <= local) candidate += DayMs;
-        return candidate - offsetMs;
+        return candidate - (long)offsetAt(candidate - offsetMs).TotalMilliseconds;   // the offset in force at that start
     }
 
     private static long FloorDiv(long a, long b) => a >= 0 ? a / b : -((-a + b - 1) / b);

@@ -307,7 +307,7 @@ public static class BeforeAfter {
         string? coolS = null, coolComp = null; double coolBest = 0;
         foreach (var s in scenarios)
         {
-            if (s.Before.Dba is not { } b0 || s.After.Dba is not { } b1 || Math.Abs(b1 - b0) > 0.5) continue;
+            if (s.Before.Dba is not { } b0 || s.After.Dba is not { } b1 || b1 - b0 > 0.5) continue;
             foreach (var k in SideKinds)
                 if (Get(s.Before, k) is { } tB && Get(s.After, k) is { } tA && tB - tA >= 2.0 && tB - tA > coolBest)
                 { coolBest = tB - tA; coolS = s.Id; coolComp = k; }

@@ -51,6 +51,7 @@ public static class QuickCheck
 
         int q0 = Identifier.Ph(d, "Q0"), q1 = Identifier.Ph(d, "Q1"), q2 = Identifier.Ph(d, "Q2");
         double tAmbUse = tAmb;
+        bool tAmbMeasured = false;
         if (q0 >= 0 && d.Ran(q0) && d.PhaseFlows.TryGetValue(q0, out var f0))
         {
             int z0 = Math.Max(d.PhaseStart[q0], d.PhaseEnd[q0] - 80), e0 = d.PhaseEnd[q0];
@@ -63,7 +64,7 @@ public static class QuickCheck
             var th0 = th.Clone(); th0.Tamb = 0;
             var (ss, _, _, _, _, _, _) = TuneModel.Steady(th0, d.RadIntake, cp0, cg0, f0.QRad, f0.QFeed,
                 Math.Max(f0.QIn, f0.QOut), f0.NGpu);
-            if (double.IsFinite(cw0)) tAmbUse = Math.Clamp(cw0 - ss, tAmb - 3, tAmb + 3);
+            if (double.IsFinite(cw0)) { tAmbUse = Math.Clamp(cw0 - ss, tAmb - 3, tAmb + 3); tAmbMeasured = true; }
         }
         th.Tamb = tAmbUse;
         int fromP = q0 >= 0 && d.Ran(q0) ? d.PhaseStart[q0] : 0;
@@ -105,7 +106,7 @@ public static class QuickCheck
             m.Source = "quick";
             m.Bias.Coolant = r.Dto.BiasCoolantK;
             if (r.Dto.BiasGpuK is { } g3) m.Bias.Gpu = g3;
-            m.Params["tAmbC"] = new SmartModelParam { Value = r.Dto.TAmbC, Status = "measured" };
+            if (tAmbMeasured) m.Params["tAmbC"] = new SmartModelParam { Value = r.Dto.TAmbC, Status = "measured" };
             r.Model = m;
         }
         return r;

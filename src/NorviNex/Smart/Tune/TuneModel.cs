@@ -316,7 +316,7 @@ public static class TuneModel
     }
 
     /// <summary>Steady state of the model at a constant operating point.</summary>
-    public static (double Ts, double Tw, double Core, double Hot, double Mem, double TcaseS, double G) Steady(TuneTheta th, bool radIntake, double pCpu, double pGpu, double qRad, double qFeed, double through, double nGpu)
+    public static (double Ts, double Tctl, double Core, double Hot, double Mem, double TcaseS, double G) Steady(TuneTheta th, bool radIntake, double pCpu, double pGpu, double qRad, double qFeed, double through, double nGpu)
     {
         double pcV = (1 + th.PsiVrm) * pCpu + th.PPump, g = th.G(qRad),
             diss = pGpu + th.PBoard + (radIntake ? pcV : 0),

@@ -345,7 +345,7 @@ public static class TunePreflight
         {
             c.SenChannels.TryGetValue(p, out var tach);
             var rpm = tach?.Rpm;
-            if (min == null) min = rpm;
+            if (min == null || rpm < min) min = rpm;
             var last = c.LastWritten.TryGetValue(p, out var w) ? w : (double?)null;
             var ch = cfg.Channels.FirstOrDefault(x => x.ChannelId == p);
             // With a last written duty and a calibration curve, the expected rpm is read off the
